@@ -1,8 +1,11 @@
-// The start: does BepInEx's part inside the game. It loads the plugins through the chainloader, gives the
+// The start: does BepInEx's part inside the game. It loads the plugins (NullReferenceFix and the two optional
+// mods it supports, which load first as its soft dependencies) through the chainloader, gives the
 // game what it holds in a world (network, scene, ZDOs and a local player on a hosted server), then runs
 // the engine's frames, 60 a second, for the seconds given on the command line (10 by default).
 using System.Globalization;
+using AzuCraftyBoxes;
 using BepInEx.Bootstrap;
+using KeenCombat;
 using NullReferenceFix;
 using UnityEngine;
 
@@ -10,7 +13,7 @@ public static class Host
 {
     public static void Start()
     {
-        Chainloader.Load(typeof(NullReferenceFixPlugin));
+        Chainloader.Load(typeof(NullReferenceFixPlugin), typeof(AzuCraftyBoxesPlugin), typeof(KeenCombatPlugin));
 
         GameObject world = new("_NetScene");
         world.AddComponent<ZNet>().m_isServer = true;

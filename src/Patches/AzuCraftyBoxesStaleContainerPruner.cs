@@ -21,7 +21,7 @@ namespace NullReferenceFix.Patches;
 /// </summary>
 public static class AzuCraftyBoxesStaleContainerPruner
 {
-    private const string AzuCraftyBoxesPluginGuid = "ModAuthor.AzuCraftyBoxes";
+    private const string AzuCraftyBoxesPluginGuid = "Azumatt.AzuCraftyBoxes";
     private const float IntervalSeconds = 30f;
 
     /// <summary>

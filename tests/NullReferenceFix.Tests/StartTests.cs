@@ -14,13 +14,12 @@ public class StartTests(GameFixture game)
         Assert.Contains("[Info   :NullReferenceFix] NullReferenceFix v1.0.50 loaded.", game.Log);
 
         Assembly plugin = typeof(NullReferenceFixPlugin).Assembly;
-        var patchClasses = plugin.GetTypes().Where(type => type.GetCustomAttributes<HarmonyPatch>().Any()
-            && type.GetMethod("Prepare", BindingFlags.Static | BindingFlags.NonPublic) == null).ToHashSet();
+        var patchClasses = plugin.GetTypes().Where(type => type.GetCustomAttributes<HarmonyPatch>().Any()).ToHashSet();
         var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
             .SelectMany(info => info!.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers))
             .Where(patch => patch.owner == "SolmeLix.NullReferenceFix")
             .Select(patch => patch.PatchMethod.DeclaringType!).ToHashSet();
-        Assert.Equal(8, patchClasses.Count);
+        Assert.Equal(10, patchClasses.Count);
         Assert.Empty(patchClasses.Except(patched));
     }
 }
