@@ -97,6 +97,10 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
             {
                 if (current != state.Full | screenChanged)
                 {
+                    // When only the screen changed, the live text is the slice last shown, so the
+                    // full text is measured again.
+                    if (state.Active && current == state.Shown)
+                        current = state.Full!;
                     state.ScreenHeight = Screen.height;
                     state.FirstLine = 0;
                     // The text fits. Storing it as Shown stops the next frames from measuring it
@@ -104,6 +108,8 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
                     if (!Measure(panel, text, current, state))
                     {
                         state.Active = false;
+                        state.Full = null;
+                        text.text = current;
                         state.Shown = current;
                         return;
                     }
