@@ -324,9 +324,9 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 }
 
 /// <summary>
-/// Per-tooltip state added to the tooltip object. Full is the text last measured, Shown the text
-/// last written, LineStarts has one more entry than LineHeights, Available is in panel units, and a
-/// change in ScreenHeight forces a new measure.
+/// Per-tooltip state added to the tooltip object. Full is the tall text last measured (null once a
+/// text fits), Shown the text last written, LineStarts has one more entry than LineHeights,
+/// Available is in panel units, and a change in ScreenHeight forces a new measure.
 /// </summary>
 public class TallTooltipState : MonoBehaviour
 {
