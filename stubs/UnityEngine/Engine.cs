@@ -64,7 +64,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogError(object message) => Write(LogType.Error, message);
 
         // BepInEx shows Unity's log in its console too.
         internal static void Write(LogType type, object message)
