@@ -9,11 +9,12 @@ namespace NullReferenceFix.Tests;
 [Collection("Game")]
 public class DiagnosticsTests(GameFixture game)
 {
-    // Runs one-second frames until the next diagnostics line.
+    // Runs one-second frames until the next diagnostics line, a minute at most.
     private string[] NextSample()
     {
         int mark = game.Log.Count;
-        while (!game.Since(mark).Any(line => line.Contains("[Diag] frame"))) Time.RunFrame(1f);
+        for (int second = 0; second <= 60 && !game.Since(mark).Any(line => line.Contains("[Diag] frame")); second++)
+            Time.RunFrame(1f);
         return game.Since(mark);
     }
 
