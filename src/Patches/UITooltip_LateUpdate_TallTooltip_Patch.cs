@@ -68,6 +68,8 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 				return;
 			}
 
+			// After a screen change the live text is the head last shown, so the whole text is split again.
+			if (state.Split && full == state.Seen) text.text = full = state.Full!;
 			state.Seen = full;
 			state.ScreenHeight = Screen.height;
 
@@ -132,6 +134,7 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 
 		string head = full.Substring(0, cut);
 		string tail = OpenTags(head) + full.Substring(cut);
+		state.Full = full;
 
 		RectTransform column2 = EnsureColumn2(root, panel, state);
 		TMP_Text text2 = state.Text2!;
@@ -224,6 +227,7 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 
 		float toolsY = Screen.height - Corners[1].y; // distance from the panel's top edge to the screen's top
 		root.position += new Vector3(shiftX, toolsY, 0f);
+		column2.GetWorldCorners(Corners2); // the second column moved with the root
 
 		// Derived from the panel's own post-move corners, so the gap holds after the shift above.
 		float left = Corners[2].x + shiftX + ColumnGap;
@@ -261,6 +265,7 @@ public class TallTooltipState : MonoBehaviour
 	public TMP_Text? Text2;
 	public RectTransform? Column2;
 	public string? Seen;
+	public string? Full;
 	public int ScreenHeight;
 	public bool Split;
 }
