@@ -5,15 +5,10 @@
  * is initialized only when the Diagnostics/Enabled setting is true.
  */
 using System.Reflection;
-using System.Runtime;
-using System.Runtime.CompilerServices;
 using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using NullReferenceFix.Patches;
-using UnityEngine;
 
 namespace NullReferenceFix;
 

@@ -14,7 +14,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -109,7 +108,7 @@ public static class AzuCraftyBoxes_HaveRequirements_NullGuard_Patch
 
     private static FieldInfo? ResolveContainersField()
     {
-        Type?   type = ResolveAzuCraftyBoxesType("AzuCraftyBoxes.Util.Functions.Boxes");
+        Type? type = ResolveAzuCraftyBoxesType("AzuCraftyBoxes.Util.Functions.Boxes");
         return type == null ? null : AccessTools.Field(type, "Containers");
     }
 
@@ -248,7 +247,6 @@ public static class EnemyHud_ShowHud_NullGuard_Patch
 [HarmonyPatch]
 public static class TMP_Text_LoadFontAsset_MissingFont_Patch
 {
-    // Both concrete TMP text types are patched.
     private static IEnumerable<MethodBase?> TargetMethods()
     {
         // Both concrete text classes are patched because each declares its own LoadFontAsset.
@@ -269,7 +267,7 @@ public static class TMP_Text_LoadFontAsset_MissingFont_Patch
         if (__instance.font != null)
             return;
 
-        TMPro.TMP_FontAsset? fallback = _fallbackFont ?? (_fallbackFont = ResolveFallbackFont());
+        TMPro.TMP_FontAsset? fallback = _fallbackFont ??= ResolveFallbackFont();
         if (fallback == null)
             return;
 
@@ -386,7 +384,7 @@ public static class TMPLocalizationFallbackFontRegistrar
 
         foreach (string name in _pending)
         {
-            if (found.Exists((TMPro.TMP_FontAsset f) => f.name == name))
+            if (found.Exists(f => f.name == name))
                 continue;
             // The path is relative to a Resources folder. Resources.Load returns null when no such
             // asset exists, and that name stays pending.
@@ -437,17 +435,15 @@ public static class KeenCombat_SkillTooltip_NonWeaponStrip_Patch
     private const string SkillBlockMarker = "<link=\"kc_skill\"></link>";
 
     // KeenCombat is a soft dependency - patching is skipped if the mod isn't installed.
-    private static bool Prepare() => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(KeenCombatPluginGuid);
+    private static bool Prepare() => Chainloader.PluginInfos.ContainsKey(KeenCombatPluginGuid);
 
-    // Every static GetTooltip overload that returns a string and takes an ItemData.
     private static IEnumerable<MethodBase?> TargetMethods()
     {
         // Every static GetTooltip with a string return and an ItemData parameter is patched, so
         // all such overloads get the same stripping.
         return typeof(ItemDrop.ItemData).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
             .Where(m => m.Name == nameof(ItemDrop.ItemData.GetTooltip) && m.ReturnType == typeof(string)
-                && m.GetParameters().Any(p => p.ParameterType == typeof(ItemDrop.ItemData)))
-            .Cast<MethodBase>();
+                && m.GetParameters().Any(p => p.ParameterType == typeof(ItemDrop.ItemData)));
     }
 
     /// <summary>
