@@ -141,12 +141,12 @@ public static class ObjectCountDiagnostics
         // A negative value leaves the history untouched, so an unavailable source neither adds to
         // nor breaks a trend.
         if (value < 0) return;
-        List<long> samples = History[name] = History.TryGetValue(name, out List<long>? existing) ? existing : (History[name] = new List<long>());
+        List<long> samples = History.TryGetValue(name, out List<long>? existing) ? existing : (History[name] = new List<long>());
         samples.Add(value);
-        // The window holds TopCount (5) values, which span four 60 s intervals. The oldest value
-        // is dropped, and no warning is possible until the window is full.
-        if (samples.Count > TopCount) samples.RemoveAt(0);
-        if (samples.Count < TopCount) return;
+        // The window holds TrendSamples + 1 (5) values, which span four 60 s intervals. The oldest
+        // value is dropped, and no warning is possible until the window is full.
+        if (samples.Count > TrendSamples + 1) samples.RemoveAt(0);
+        if (samples.Count < TrendSamples + 1) return;
 
         // A value equal to the one before it ends the check, because the rise must be strict.
         for (int i = 1; i < samples.Count; i++)
@@ -181,7 +181,7 @@ public static class ObjectCountDiagnostics
     {
         // Groups identical names and keeps the five most frequent as "name xN". If there are no
         // names the result is empty and nothing is appended.
-        string shape = string.Join(", ", names.GroupBy(item => item).OrderByDescending(group => group.Count()).Take(TopCount).Select(group => $"{group.Key} x{group.Count()}").ToArray());
-        return shape.Length == 0 ? string.Empty : prefix + shape;
+        string entries = string.Join(", ", names.GroupBy(item => item).OrderByDescending(group => group.Count()).Take(TopCount).Select(group => $"{group.Key} x{group.Count()}"));
+        return entries.Length == 0 ? string.Empty : prefix + entries;
     }
 }
