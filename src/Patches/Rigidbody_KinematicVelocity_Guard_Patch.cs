@@ -77,9 +77,8 @@ public static class Rigidbody_KinematicVelocity_Guard_Patch
         StackTrace trace = new(2, false);
         for (int i = 0; i < trace.FrameCount; i++)
         {
-            MethodBase method = trace.GetFrame(i)?.GetMethod()!;
-            System.Type declaringType = method?.DeclaringType!;
-            if (declaringType == null) continue;
+            MethodBase? method = trace.GetFrame(i)?.GetMethod();
+            if (method?.DeclaringType is not { } declaringType) continue;
             string assembly = declaringType.Assembly.GetName().Name;
             // Frames from Unity, the core runtime, Harmony, MonoMod and this plugin are passed
             // over, so the first frame left is the code that made the assignment.
