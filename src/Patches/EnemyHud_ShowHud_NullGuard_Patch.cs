@@ -40,16 +40,16 @@ public static class EnemyHud_ShowHud_NullGuard_Patch
 
 	private static bool RemoveStaleHud(EnemyHud instance, Character c)
 	{
-		if (HudsField?.GetValue(instance) is not IDictionary m_huds || !m_huds.Contains(c)) return false;
+		if (HudsField?.GetValue(instance) is not IDictionary huds || !huds.Contains(c)) return false;
 
-		object hudData = m_huds[c]!;
+		object? hudData = huds[c];
 		if (hudData != null)
 		{
 			_guiField ??= hudData.GetType().GetField("m_gui", BindingFlags.Instance | BindingFlags.Public);
 			if (_guiField?.GetValue(hudData) is GameObject gui && gui != null) UnityEngine.Object.Destroy(gui);
 		}
 
-		m_huds.Remove(c);
+		huds.Remove(c);
 		return true;
 	}
 }

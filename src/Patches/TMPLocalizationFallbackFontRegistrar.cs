@@ -55,11 +55,7 @@ public static class TMPLocalizationFallbackFontRegistrar
 
 		RegisterAndReport(FindLocalizationFontAssets());
 
-		if (_pending.Count == 0)
-		{
-			Unsubscribe();
-			return;
-		}
+		if (_pending.Count == 0) Unsubscribe();
 	}
 
 	private static void Unsubscribe()

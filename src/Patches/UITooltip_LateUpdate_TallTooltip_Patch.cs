@@ -225,14 +225,14 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 		if (Corners[0].x + totalWidth > Screen.width) shiftX = Screen.width - totalWidth - Corners[0].x;
 		if (Corners[0].x + shiftX < 0f) shiftX = -Corners[0].x;
 
-		float toolsY = Screen.height - Corners[1].y; // distance from the panel's top edge to the screen's top
-		root.position += new Vector3(shiftX, toolsY, 0f);
+		float shiftY = Screen.height - Corners[1].y; // distance from the panel's top edge to the screen's top
+		root.position += new Vector3(shiftX, shiftY, 0f);
 		column2.GetWorldCorners(Corners2); // the second column moved with the root
 
 		// Derived from the panel's own post-move corners, so the gap holds after the shift above.
 		float left = Corners[2].x + shiftX + ColumnGap;
-		float shiftY = Corners[0].y + toolsY; // the panel's bottom edge after the move
-		column2.position += new Vector3(left - Corners2[0].x, shiftY - Corners2[0].y, 0f);
+		float bottom = Corners[0].y + shiftY; // the panel's bottom edge after the move
+		column2.position += new Vector3(left - Corners2[0].x, bottom - Corners2[0].y, 0f);
 	}
 
 	/// <summary>Open tags left behind at the cut, in order, to reopen at the start of the tail.</summary>
@@ -252,7 +252,7 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 			if (open >= 0) stack.RemoveAt(open);
 		}
 
-		var sb = new System.Text.StringBuilder();
+		var sb = new StringBuilder();
 		foreach (var (_, full) in stack) sb.Append(full);
 		return sb.ToString();
 	}
