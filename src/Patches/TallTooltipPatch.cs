@@ -90,12 +90,12 @@ public static class UITooltip_LateUpdate_TallTooltip_Patch
 
             string current = text.text;
             bool screenChanged = state.ScreenHeight != Screen.height;
-            // Non-short-circuit |: unchanged text and screen height skip remeasuring. When the
-            // game rewrites the same full text, it still differs from the shown slice but equals
-            // Full, so only Apply runs and the scroll position is kept.
-            if (current != state.Shown | screenChanged)
+            // Unchanged text and screen height skip remeasuring. When the game rewrites the same
+            // full text, it still differs from the shown slice but equals Full, so only Apply runs
+            // and the scroll position is kept.
+            if (current != state.Shown || screenChanged)
             {
-                if (current != state.Full | screenChanged)
+                if (current != state.Full || screenChanged)
                 {
                     // When only the screen changed, the live text is the slice last shown, so the
                     // full text is measured again.
